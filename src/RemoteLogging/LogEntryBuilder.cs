@@ -474,10 +474,11 @@ namespace CyleNia.RemoteLogging
 
         /// <summary>
         /// The lazy prefix lets keys like "refresh_token=" or "db.password:" match; quoted values
-        /// are masked as a whole, up to their closing quote.
+        /// are masked as a whole, up to their closing quote, and a value already masked is matched
+        /// whole, so text scrubbed twice comes out the same.
         /// </summary>
         private static readonly Regex KeyValuePattern = new Regex(
-            @"(?<![A-Za-z0-9_.\-])(?<k>[A-Za-z0-9_.\-]*?(?:password|passwd|passphrase|secret|token|apikey|api_key|api-key|credential|privatekey|private_key|private-key)[A-Za-z0-9_.\-]*[""']?[ \t]*[:=][ \t]*)(?:""[^""\r\n]*""|'[^'\r\n]*'|[^\s,;&""'}\]]+)",
+            @"(?<![A-Za-z0-9_.\-])(?<k>[A-Za-z0-9_.\-]*?(?:password|passwd|passphrase|secret|token|apikey|api_key|api-key|credential|privatekey|private_key|private-key)[A-Za-z0-9_.\-]*[""']?[ \t]*[:=][ \t]*)(?:""[^""\r\n]*""|'[^'\r\n]*'|\[REDACTED\]|[^\s,;&""'}\]]+)",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, RegexTimeout);
 
         private static readonly Regex SsnPattern = new Regex(

@@ -84,6 +84,8 @@ namespace CyleNia.RemoteLogging
         private readonly Random _random = new Random();
         private int _consecutiveFailures;
         private long _retryNotBeforeMs;
+        // The service's accepted count for the request just delivered, or -1 when its answer did not say.
+        private int _lastAccepted;
         /// <summary>
         /// Starts one interval plus a millisecond in the past, so the first failure is reported
         /// even when it happens at clock zero.
@@ -436,7 +438,8 @@ namespace CyleNia.RemoteLogging
 
         private void Resolve(int count, bool delivered)
         {
-            if (delivered) Interlocked.Add(ref _sent, count);
+            // A delivered batch counts what the service reported accepted, or every entry sent when it did not say.
+            if (delivered) Interlocked.Add(ref _sent, _lastAccepted >= 0 ? _lastAccepted : count);
             else Interlocked.Add(ref _rejectedByServer, count);
             lock (_gate)
             {
@@ -642,7 +645,11 @@ namespace CyleNia.RemoteLogging
                     // The body is built once, so the retried request carries the same bytes.
                     result = Post(token, body);
                 }
-                if (result.IsSuccess) return SendOutcome.Delivered;
+                if (result.IsSuccess)
+                {
+                    _lastAccepted = result.Accepted;
+                    return SendOutcome.Delivered;
+                }
                 // Only 400 and 413 are treated as a problem with the content; those lead to
                 // splitting and dropping, and every other failure is retried.
                 if (result.StatusCode == 400 || result.StatusCode == 413)
