@@ -160,23 +160,7 @@ namespace CyleNia.Tests
             }
 
             /// <summary>One request as the listener saw it.</summary>
-            internal sealed class Received
-            {
-                public Received(string method, string path, string authorization, string userAgent, string body)
-                {
-                    Method = method;
-                    Path = path;
-                    Authorization = authorization;
-                    UserAgent = userAgent;
-                    Body = body;
-                }
-
-                public string Method { get; }
-                public string Path { get; }
-                public string Authorization { get; }
-                public string UserAgent { get; }
-                public string Body { get; }
-            }
+            internal sealed record Received(string Method, string Path, string Authorization, string UserAgent, string Body);
         }
     }
 }

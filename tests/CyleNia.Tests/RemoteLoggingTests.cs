@@ -400,24 +400,6 @@ namespace CyleNia.Tests
         }
 
         /// <summary>One recorded request.</summary>
-        internal sealed class Request
-        {
-            public Request(string url, string token, string body, int count, long atMs, LogSendResult result)
-            {
-                Url = url;
-                Token = token;
-                Body = body;
-                Count = count;
-                AtMs = atMs;
-                Result = result;
-            }
-
-            public string Url { get; }
-            public string Token { get; }
-            public string Body { get; }
-            public int Count { get; }
-            public long AtMs { get; }
-            public LogSendResult Result { get; }
-        }
+        internal sealed record Request(string Url, string Token, string Body, int Count, long AtMs, LogSendResult Result);
     }
 }
