@@ -125,8 +125,8 @@ namespace CyleNia.Logging
             if (rollingFileAppender != null)
             {
                 // This resolves to the Documents folder, for example
-                // Documents\CyleNiaPro\Logs\log4net.log.
-                var logsFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "CyleNiaPro", "Logs", "log4net.log");
+                // Documents\CyleNiaPro\Logs\log4net.log, even where that folder does not exist yet.
+                var logsFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify), "CyleNiaPro", "Logs", "log4net.log");
                 rollingFileAppender.File = logsFilePath;
 
                 // log4net applies a changed File only after ActivateOptions, so without this call
