@@ -182,15 +182,19 @@ namespace CyleNia.Tests
             RecordingTransport transport = new RecordingTransport((token, count) =>
                 failures.Count > 0 ? failures.Dequeue() : LogSendResult.AcceptedCount(count));
             List<string> reports = new List<string>();
+            string token = null;
             LoggingClientOptions options = Options(transport);
             options.FlushInterval = TimeSpan.FromMilliseconds(10);
             options.InitialBackoff = TimeSpan.FromMilliseconds(100);
             options.Diagnostics = report => reports.Add(report);
+            // No token until both entries wait, so they travel together; no Flush, which would skip a backoff.
+            options.TokenSource = new DelegateLogTokenSource(forceRefresh => Volatile.Read(ref token));
             using (LoggingClient client = new LoggingClient(options))
             {
                 Log(client, "first");
                 Log(client, "second");
-                Assert.True(client.Flush(Wait));
+                Volatile.Write(ref token, "token-1");
+                WaitFor(() => client.GetStats().Sent == 2);
 
                 LoggingClientStats stats = client.GetStats();
                 Assert.Equal(2, stats.Sent);
