@@ -49,7 +49,7 @@ namespace CyleNia.Stubs.LoggingService
             HttpListenerRequest request = context.Request;
             if (request.HttpMethod != "POST" || request.Url.AbsolutePath != "/data/v1/logging/batch")
             {
-                Reply(context.Response, 404, "{\"error\":\"not found\"}");
+                Reply(context.Response, 404, Error("not found"));
                 return;
             }
             if (request.Headers["Authorization"] != expectedAuthorization)
