@@ -214,17 +214,19 @@ namespace CyleNia.Logging
             // timestamps, add a new entry each time, and entries are never removed.
             string uniqueKeyOfMessageSentInTheSession = TelneMex.Id + "," + location + "," + broker + "," + message;
 
-            // The dictionary has no lock, so concurrent log calls from several threads can race on
-            // this check and the Add below. Any exception that results is swallowed by the
-            // caller's catch, and that entry is not logged.
-            if (!_logItemMetrics.ContainsKey(uniqueKeyOfMessageSentInTheSession))
+            // Log calls may come from several threads at once, so the dictionary is only touched
+            // under its lock.
+            lock (_logItemMetrics)
             {
-                _logItemMetrics.Add(uniqueKeyOfMessageSentInTheSession, new LogItemMetric());
-            }
+                if (!_logItemMetrics.ContainsKey(uniqueKeyOfMessageSentInTheSession))
+                {
+                    _logItemMetrics.Add(uniqueKeyOfMessageSentInTheSession, new LogItemMetric());
+                }
 
-            // The count and time are kept only in memory and are not written into the JSON entry.
-            _logItemMetrics[uniqueKeyOfMessageSentInTheSession].Counter++;
-            _logItemMetrics[uniqueKeyOfMessageSentInTheSession].Last = DateTime.Now;
+                // The count and time are kept only in memory and are not written into the JSON entry.
+                _logItemMetrics[uniqueKeyOfMessageSentInTheSession].Counter++;
+                _logItemMetrics[uniqueKeyOfMessageSentInTheSession].Last = DateTime.Now;
+            }
 
             var logHeader = new LogHeader()
             {

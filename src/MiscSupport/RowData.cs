@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Text;
 using CyleNia.XML;
 
@@ -135,7 +136,7 @@ namespace CyleNia.MiscSupport
                     {
                         result = (double)m;
                     }
-                    else if (ServerFormats.TryParse(value.ToString(), out double val))
+                    else if (ServerFormats.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), out double val))
                     {
                         result = val;
                     }
@@ -165,7 +166,7 @@ namespace CyleNia.MiscSupport
                 {
                     if (value != null)
                     {
-                        if (ServerFormats.TryParse(value.ToString(), out double val))
+                        if (ServerFormats.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), out double val))
                         {
                             result = val;
                         }
@@ -213,7 +214,7 @@ namespace CyleNia.MiscSupport
                 {
                     if (value != null)
                     {
-                        if (ServerFormats.TryParse(value.ToString(), out int val))
+                        if (ServerFormats.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), out int val))
                         {
                             result = val;
                         }

@@ -137,11 +137,11 @@ namespace CyleNia.MiscSupport
             }
             else
             {
-                if (Double.TryParse(source, out double excel))
+                if (TryParse(source, out double excel))
                 {
-                    // The double is truncated to whole seconds and read as time_t, not as a serial
-                    // day number.
-                    return FromTimeT((int)excel);
+                    // Excel counts days from 1899-12-30, so day 25569 is the Unix epoch and the
+                    // fraction is the time of day.
+                    return FromTimeT((long)Math.Round((excel - 25569) * 86400));
                 }
             }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
@@ -537,10 +538,8 @@ namespace CyleNia.XML
 
         public static XmlNode SetProperty(this XmlNode node, string name, long value)
         {
-            // Going through double loses precision for longs above 2^53, and double.ToString can
-            // emit exponent form for large values, which PropertyInt, using long.TryParse, will
-            // not parse back.
-            return node.SetProperty(name, ServerFormats.ToString((double)value));
+            // Written as invariant digits, so every long reads back exactly through PropertyInt.
+            return node.SetProperty(name, value.ToString(CultureInfo.InvariantCulture));
         }
 
         public static XmlNode SetProperty(this XmlNode node, string name, int value)

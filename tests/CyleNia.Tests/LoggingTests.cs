@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using CyleNia.Logging;
 using CyleNia.MiscSupport;
 using log4net;
@@ -34,6 +35,8 @@ namespace CyleNia.Tests
                 TILogger.Information("connected", broker: "ACME");
                 TILogger.Warning("slow feed", "Feed::Poll", data: new { seconds = 3 });
                 TILogger.Error("order failed", new InvalidOperationException("boom"));
+                // Many threads logging at once each get their line.
+                Parallel.For(0, 20000, i => TILogger.Information("tick " + i, "Feed::Tick"));
                 LogManager.ShutdownRepository(typeof(TILogger).Assembly);
 
                 string[] lines = File.ReadAllLines(Path.Combine(home, "Documents", "CyleNiaPro", "Logs", "log4net.log"));
@@ -56,7 +59,7 @@ namespace CyleNia.Tests
                 Assert.Contains(" ERROR {", lines[2]);
                 Assert.Equal("order failed", (string)Header(lines[2])["message"]);
                 Assert.StartsWith("System.InvalidOperationException: boom", lines[3]);
-                Assert.Equal(3, lines.Count(line => line.Contains("{\"connectionType\"")));
+                Assert.Equal(20003, lines.Count(line => line.Contains("{\"connectionType\"")));
             }
             finally
             {

@@ -64,8 +64,8 @@ namespace CyleNia.Tests
             Assert.Null(ServerFormats.FromTimeT(300_000_000_000));
             Assert.Equal(0L, ServerFormats.ToTimeT(null));
             Assert.Null(((DateTime?)null).ToUtc());
-            // The old floating point form is cut to whole seconds.
-            Assert.Equal(new DateTime(1970, 1, 1, 0, 1, 0), ServerFormats.DecodeServerTime("60.9"));
+            // The old floating point form counts days in Excel's serial format.
+            Assert.Equal(new DateTime(2024, 1, 15, 12, 0, 0), ServerFormats.DecodeServerTime("45306.5"));
             Assert.Null(ServerFormats.DecodeServerTime("soon"));
         }
 
@@ -167,6 +167,19 @@ namespace CyleNia.Tests
             Assert.True(row.Data.ContainsKey("bad#double"));
             Assert.Equal(3.5, row.GetAsDouble("bad", "bad#double", 3.5));
             Assert.Equal(7, row.GetAsInt("missing", "missing#int", 7));
+
+            CultureInfo saved = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                // A double reads back the same where the culture's decimal point is a comma.
+                row.Data["price"] = 1.5;
+                Assert.Equal(1.5, row.GetAsDouble("price", "price#double"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = saved;
+            }
         }
 
         [Fact]

@@ -141,6 +141,9 @@ namespace CyleNia.Tests
             window.SetProperty("count", 4);
             Assert.Equal(4, window.Property("count", 0));
             Assert.Equal(8, window.Attributes.Count);
+            // A tick count past double precision reads back exactly.
+            window.SetProperty("ticks", 638400000000000001L);
+            Assert.Equal(638400000000000001L, window.Property("ticks", 0L));
             Assert.Equal("NODE", root.NewNode().Name);
             Assert.Null(((XmlNode)null).NewNode());
         }
