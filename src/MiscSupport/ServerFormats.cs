@@ -88,13 +88,13 @@ namespace CyleNia.MiscSupport
                     return null;
                 }
                 // Ten million ticks per second; for example, timeT 60 gives 600,000,000 ticks.
-                long ticks = timeT * 10000000;
+                long ticks = timeT * TimeSpan.TicksPerSecond;
                 if(ticks > TimeSpan.MaxValue.Ticks)
                 {
                     // handle overflow conditions
                     return null;
                 }
-                if (ticks * 10000000 < TimeSpan.MinValue.Ticks)
+                if (ticks * TimeSpan.TicksPerSecond < TimeSpan.MinValue.Ticks)
                 {
                     // handle underflow conditions
                     return null;
@@ -103,20 +103,20 @@ namespace CyleNia.MiscSupport
                 {
                     return null;
                 }
-                TimeSpan LogTime = new TimeSpan(ticks);
-                Int64 LogTicks = UnixEpoch.Ticks + LogTime.Ticks;
-                if (LogTicks > DateTime.MaxValue.Ticks)
+                TimeSpan sinceEpoch = new TimeSpan(ticks);
+                Int64 resultTicks = UnixEpoch.Ticks + sinceEpoch.Ticks;
+                if (resultTicks > DateTime.MaxValue.Ticks)
                 {
                     // handle overflow conditions
                     return null;
                 }
-                if (LogTicks < DateTime.MinValue.Ticks)
+                if (resultTicks < DateTime.MinValue.Ticks)
                 {
                     // handle underflow conditions
                     return null;
                 }
                 // The wire value is UTC seconds; it is returned as wall time in CurrentTimeZone.
-                return TimeZoneInfo.ConvertTimeFromUtc(UnixEpoch + LogTime, CurrentTimeZone);
+                return TimeZoneInfo.ConvertTimeFromUtc(UnixEpoch + sinceEpoch, CurrentTimeZone);
             }
             catch
             {
@@ -312,8 +312,7 @@ namespace CyleNia.MiscSupport
         /// <returns>The equivalent Javascript time stamp.</returns>
         public static long ToJavascriptMs(this DateTime dateTime)
         {
-            DateTime baseLine = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            TimeSpan ts = dateTime.Subtract(baseLine);
+            TimeSpan ts = dateTime.Subtract(UnixEpoch);
             // Subtracting ignores Kind, so Local or Unspecified values are treated as if they were
             // UTC.
             return (long)ts.TotalMilliseconds;
