@@ -52,9 +52,9 @@ namespace CyleNia.MiscSupport
         {
             if (Data.TryGetValue(key, out object value))
             {
-                if (value is bool dt)
+                if (value is bool flag)
                 {
-                    return dt;
+                    return flag;
                 }
                 return null;
             }

@@ -336,7 +336,7 @@ namespace CyleNia.RemoteLogging
                 if (totalChars + cleaned.Length > MaxTagChars)
                     break;
 
-                result.Add((JToken)cleaned);
+                result.Add(cleaned);
                 totalChars += cleaned.Length;
             }
 

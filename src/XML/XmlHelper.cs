@@ -544,7 +544,7 @@ namespace CyleNia.XML
 
         public static XmlNode SetProperty(this XmlNode node, string name, int value)
         {
-            return node.SetProperty(name, ServerFormats.ToString((double)value));
+            return node.SetProperty(name, ServerFormats.ToString(value));
         }
 
         public static XmlNode SetProperty(this XmlNode node, string name, decimal value)
@@ -598,9 +598,9 @@ namespace CyleNia.XML
         {
 
             _namedColorsByValue = new Dictionary<int, Color>();
-            foreach (Object knownColor in System.Enum.GetValues(typeof(KnownColor)))
+            foreach (KnownColor knownColor in System.Enum.GetValues(typeof(KnownColor)))
             {
-                Color c = Color.FromKnownColor((KnownColor)knownColor);
+                Color c = Color.FromKnownColor(knownColor);
                 // System colors are left out because their ARGB depends on the user's theme and
                 // could collide with a fixed named color.
                 if ((c.IsNamedColor) && !(c.IsSystemColor))
@@ -625,9 +625,8 @@ namespace CyleNia.XML
                 xmlDoc.LoadXml(xmlString);
                 result = xmlDoc.DocumentElement;
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                e.ToString();
             }
             return result;
         }
@@ -643,8 +642,7 @@ namespace CyleNia.XML
                     ser.Serialize(xmlWriter, data);
                     // Read before the XmlWriter is disposed; this works because
                     // XmlSerializer.Serialize flushes the writer it is given.
-                    XmlNode xmlNode = LoadFromString(textWriter.ToString());
-                    return xmlNode;
+                    return LoadFromString(textWriter.ToString());
                 }
             }
         }
